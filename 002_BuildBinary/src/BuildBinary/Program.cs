@@ -63,6 +63,7 @@ namespace BuildBinary
             SVNCmd.OnOutputMsg += new SVNCmd.OutputMsgEventHandler(OutputMessage);
             IncrediBuildCmd.OnOutputMsg += new IncrediBuildCmd.OutputMsgEventHandler(OutputMessage);
             IncrediBuildCmd.OnBuildFailed += new IncrediBuildCmd.BuildFailedEventHandler(SendMessageBox);
+            Transmission.OnClientConnected += new Transmission.ClientConnectedEventHandler(ClientConnected);
             Transmission.OnClientDisconnected += new Transmission.ClientDisconnectedEventHandler(ClientDisconnected);
             try
             {

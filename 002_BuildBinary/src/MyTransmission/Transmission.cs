@@ -14,6 +14,8 @@ namespace MyTransmission
     {
         public delegate void ProcessPacketEventHandler(Socket socket, object obj);
 
+        public delegate void ClientConnectedEventHandler(Socket socket, object obj);
+
         public delegate void ClientDisconnectedEventHandler(Socket socket, object obj);
 
         private static object thisLock;
@@ -25,6 +27,8 @@ namespace MyTransmission
         public IPEndPoint ConnectedEP;
 
         private ProcessPacketEventHandler processPacketHandler;
+
+        private static ClientConnectedEventHandler clientConnectedHandler;
 
         private static ClientDisconnectedEventHandler clientDisconnectedHandler;
 
@@ -39,6 +43,20 @@ namespace MyTransmission
             remove
             {
                 processPacketHandler -= value;
+            }
+        }
+
+        public static event ClientConnectedEventHandler OnClientConnected
+        {
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            add
+            {
+                clientConnectedHandler += value;
+            }
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            remove
+            {
+                clientConnectedHandler -= value;
             }
         }
 
@@ -155,6 +173,7 @@ namespace MyTransmission
                 while (true)
                 {
                     Socket clientSocket = socketServer.Accept();
+                    Transmission.clientConnectedHandler(clientSocket, string.Format("IP : {0} is connected.", ((IPEndPoint)clientSocket.RemoteEndPoint).Address));
                     new Thread(new ParameterizedThreadStart(this.ReceiveData))
                     {
                         IsBackground = true

@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+using MyPacket;
+using Xunit;
+
+namespace BuildBinary.Tests
+{
+    public class ServerTests
+    {
+        [Fact]
+        public void StartReadsTheOptionsSendsTheirNamesAndLogs()
+        {
+            string dir = Server.NewDir();
+            File.WriteAllText(Path.Combine(dir, "Tool.sln"), "");
+            using (Server server = new Server(dir, 45701, "UpdatePaths=a,b\n" +
+                "[BuildOption1]\nSlnPath=Game.sln\nSlnName=Game\n" +
+                "[BuildOption2]\nSlnPath=Tool.sln\n" +
+                "[BuildOption3]\nSlnName=NoSolution\n" +
+                "[Other]\nSlnPath=Tool.sln\nSlnName=Other\n"))
+            using (Client client = server.Connect())
+            {
+                client.Send(new RequestOptions_Packet(true));
+                Server.Until(() => client.Packets<SendOptions_Packet>().Count > 0, "the options");
+                Assert.Equal(new[] { "Game", "Tool" }, client.Packets<SendOptions_Packet>()[0].Names);
+                string log = Path.Combine(dir, string.Format("{0:yyyy}\\{0:MM-dd}\\BuildBinary.log", DateTime.Now));
+                Server.Until(() => File.Exists(log) && File.ReadAllText(log).Contains("Host Port : 45701"), "the log");
+            }
+        }
+
+        [Fact]
+        public void ConnectingClientGetsTheStatusAndIsLoggedUntilItLeaves()
+        {
+            using (Server server = new Server(Server.NewDir(), 45702, ""))
+            {
+                using (Client client = server.Connect())
+                {
+                    Server.Until(() => client.Packets<SendStatusMessage_Packet>().Count > 0, "the status message");
+                    Assert.Contains("IP : 127.0.0.1 is connected.", server.Output);
+                }
+                Server.Until(() => server.Output.Contains("IP : 127.0.0.1 is disconnected."), "the disconnected line");
+            }
+        }
+
+        [Fact]
+        public void TaskUpdatesBuildsCopiesCommitsAndRunsPostActions()
+        {
+            string dir = Server.NewDir();
+            string other = Path.Combine(dir, "other"), wc = Path.Combine(dir, "wc");
+            string url = "file://" + dir + "/repo";
+            Server.Run("svnadmin", "create repo", dir);
+            Server.Run("svn", "checkout " + url + " other", dir);
+            WriteProject(Path.Combine(other, "app"), "App", "class Program { static void Main() { } }", "");
+            Directory.CreateDirectory(Path.Combine(other, "dest"));
+            File.WriteAllText(Path.Combine(other, "dest", "App.exe"), "old");
+            Server.Run("svn", "add app dest", other);
+            Server.Run("svn", "commit -m init", other);
+            Server.Run("svn", "checkout " + url + " wc", dir);
+            File.WriteAllText(Path.Combine(other, "app", "Changed.txt"), "change");
+            Server.Run("svn", "add app/Changed.txt", other);
+            Server.Run("svn", "commit -m change", other);
+            Directory.CreateDirectory(Path.Combine(dir, "post"));
+            File.WriteAllText(Path.Combine(dir, "post", "post.sh"), "#!/bin/sh\necho post action in $(pwd)\n");
+            Server.Run("chmod", "+x post/post.sh", dir);
+            string output = wc + "/app/bin/Debug/net48";
+
+            using (Server server = new Server(dir, 45703, "UpdatePaths=" + wc + "\n[BuildOption1]\nSlnPath=" + wc + "/app/App.csproj\n" +
+                "OutputDir=" + output + "\nDestDir=" + wc + "/dest\nCfg=Debug|Any CPU\nUpdatePathNum=0\n" +
+                "CommitFileNames=App.exe\nPostCopies=" + dir + "/post/post.sh\n"))
+            using (Client client = server.Connect())
+            {
+                client.Send(new SendTask_Packet(new List<StructBuildRequest> { new StructBuildRequest("App", true, false), new StructBuildRequest("Nobody", true, false) }));
+                Server.Until(() => client.HasStatus("Finish"), "Finish");
+                Server.Until(() => client.TaskOutput.Contains("post action in " + dir + "/post"), "the post action's output");
+                Assert.Contains(client.Packets<SendStatus_Packet>(), p => p.IsWorking);
+                Assert.True(File.Exists(Path.Combine(wc, "app", "Changed.txt")));
+                Assert.Equal(File.ReadAllBytes(output + "/App.exe"), File.ReadAllBytes(wc + "/dest/App.exe"));
+                Assert.Equal(File.ReadAllBytes(output + "/App.pdb"), File.ReadAllBytes(wc + "/dest/App.pdb"));
+                Assert.Equal(2, Server.Run("svn", "log -q " + url + "/dest/App.exe", dir).Split('\n').Count(l => l.StartsWith("r")));
+            }
+        }
+
+        [Fact]
+        public void FailedBuildTellsTheRequesterAndCopiesNothing()
+        {
+            string dir = Server.NewDir();
+            WriteProject(Path.Combine(dir, "bad"), "Bad", "class Program { static void Main() { int } }", "");
+            Directory.CreateDirectory(Path.Combine(dir, "out"));
+            File.WriteAllText(Path.Combine(dir, "out", "Stale.exe"), "stale");
+            Directory.CreateDirectory(Path.Combine(dir, "dest"));
+
+            using (Server server = new Server(dir, 45704, "[BuildOption1]\nSlnPath=" + dir + "/bad/Bad.csproj\nOutputDir=" + dir + "/out\n" +
+                "DestDir=" + dir + "/dest\nCfg=Debug|Any CPU\n"))
+            using (Client client = server.Connect())
+            {
+                client.Send(new SendTask_Packet(new List<StructBuildRequest> { new StructBuildRequest("Bad", true, true) }));
+                Server.Until(() => client.HasStatus("Finish"), "Finish");
+                SendMessage_Packet message = Assert.Single(client.Packets<SendMessage_Packet>());
+                Assert.Contains("Rebuild All: 0 succeeded, 1 failed", message.Message);
+                Assert.Empty(Directory.GetFiles(Path.Combine(dir, "dest")));
+            }
+        }
+
+        [Fact]
+        public void CancelStopsTheBuildAndTheNextTaskIsTaken()
+        {
+            string dir = Server.NewDir();
+            WriteProject(Path.Combine(dir, "slow"), "Slow", "class Program { static void Main() { } }",
+                "<Target Name=\"Wait\" BeforeTargets=\"CoreCompile\"><Exec Command=\"sleep 20\" /></Target>");
+            Directory.CreateDirectory(Path.Combine(dir, "dest"));
+
+            using (Server server = new Server(dir, 45705, "[BuildOption1]\nSlnPath=" + dir + "/slow/Slow.csproj\n" +
+                "OutputDir=" + dir + "/slow/bin/Debug/net48\nDestDir=" + dir + "/dest\nCfg=Debug|Any CPU\n"))
+            using (Client client = server.Connect())
+            {
+                client.Send(new SendTask_Packet(new List<StructBuildRequest> { new StructBuildRequest("Slow", true, false) }));
+                Server.Until(() => client.HasStatus("Building Slow"), "the build");
+                client.Clear();
+                client.Send(new SendCancelTask_Packet(true));
+                Server.Until(() => client.Packets<SendStatus_Packet>().Any(p => !p.IsWorking), "the work to stop");
+                Server.Until(() => client.TaskOutput.Contains("要求取消工作"), "the cancel message");
+                Assert.Empty(Directory.GetFiles(Path.Combine(dir, "dest")));
+
+                client.Clear();
+                client.Send(new SendTask_Packet(new List<StructBuildRequest> { new StructBuildRequest("Nobody", true, false) }));
+                Server.Until(() => client.HasStatus("Finish"), "the next task's Finish");
+            }
+        }
+
+        private static void WriteProject(string dir, string name, string program, string targets)
+        {
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "Program.cs"), program);
+            File.WriteAllText(Path.Combine(dir, name + ".csproj"), "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><OutputType>Exe</OutputType>" +
+                "<TargetFramework>net48</TargetFramework></PropertyGroup><ItemGroup>" +
+                "<PackageReference Include=\"Microsoft.NETFramework.ReferenceAssemblies\" Version=\"1.0.3\" /></ItemGroup>" + targets + "</Project>");
+        }
+    }
+}

@@ -15,7 +15,7 @@ namespace BuildBinary.Tests
         {
             string dir = Server.NewDir();
             File.WriteAllText(Path.Combine(dir, "Tool.sln"), "");
-            using (Server server = new Server(dir, 45701, "UpdatePaths=a,b\n" +
+            using (Server server = new Server(dir, 45701,
                 "[BuildOption1]\nSlnPath=Game.sln\nSlnName=Game\n" +
                 "[BuildOption2]\nSlnPath=Tool.sln\n" +
                 "[BuildOption3]\nSlnName=NoSolution\n" +

@@ -118,11 +118,29 @@ namespace BuildBinary.Tests
             new Thread(Receive) { IsBackground = true }.Start();
         }
 
-        public void Send(object packet)
+        /// <summary>A packet as Transmission.SerializeObject makes it, zero padding included.</summary>
+        public static byte[] Serialize(object packet)
         {
             MemoryStream stream = new MemoryStream();
             new BinaryFormatter().Serialize(stream, packet);
-            socket.Send(stream.ToArray());
+            return stream.GetBuffer();
+        }
+
+        public void Send(object packet)
+        {
+            Send(Serialize(packet));
+        }
+
+        public void Send(byte[] bytes)
+        {
+            socket.Send(bytes);
+        }
+
+        /// <summary>Drops the connection with a reset, as a client that dies does.</summary>
+        public void Reset()
+        {
+            socket.LingerState = new LingerOption(true, 0);
+            socket.Close();
         }
 
         public List<T> Packets<T>()

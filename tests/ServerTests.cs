@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 
 using MyPacket;
 using Xunit;
@@ -25,6 +28,19 @@ namespace BuildBinary.Tests
                 client.Send(new RequestOptions_Packet(true));
                 Server.Until(() => client.Packets<SendOptions_Packet>().Count > 0, "the options");
                 Assert.Equal(new[] { "Game", "Tool" }, client.Packets<SendOptions_Packet>()[0].Names);
+
+                // A whole request and the start of the next come in one read, its rest in another.
+                byte[] request = Client.Serialize(new RequestOptions_Packet(true));
+                client.Send(request.Concat(request.Take(40)).ToArray());
+                Thread.Sleep(300);
+                client.Send(request.Skip(40).ToArray());
+                Server.Until(() => client.Packets<SendOptions_Packet>().Count == 3, "the options twice more");
+
+                using (Client stranger = server.Connect())
+                {
+                    stranger.Send(new Uri("http://localhost/"));
+                    Server.Until(() => server.Output.Contains("DeserializeObject Error"), "a client that sends what is no packet to be dropped");
+                }
                 string log = Path.Combine(dir, string.Format("{0:yyyy}\\{0:MM-dd}\\BuildBinary.log", DateTime.Now));
                 Server.Until(() => File.Exists(log) && File.ReadAllText(log).Contains("Host Port : 45701"), "the log");
             }
@@ -41,6 +57,23 @@ namespace BuildBinary.Tests
                     Assert.Contains("IP : 127.0.0.1 is connected.", server.Output);
                 }
                 Server.Until(() => server.Output.Contains("IP : 127.0.0.1 is disconnected."), "the disconnected line");
+
+                Client dying = server.Connect();
+                Server.Until(() => dying.Packets<SendStatusMessage_Packet>().Count > 0, "the status message");
+                dying.Reset();
+                Server.Until(() => server.Output.Split(new[] { "is disconnected." }, StringSplitOptions.None).Length == 3, "the reset client's disconnected line");
+                // Clients that reset at once, before the server has read their address.
+                for (int i = 0; i < 20; i++)
+                {
+                    Socket socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
+                    socket.LingerState = new LingerOption(true, 0);
+                    socket.Connect(Dns.GetHostName(), 45702);
+                    socket.Close();
+                }
+                using (Client client = server.Connect())
+                {
+                    Server.Until(() => client.Packets<SendStatusMessage_Packet>().Count > 0, "the status message after a reset");
+                }
             }
         }
 
@@ -109,10 +142,15 @@ namespace BuildBinary.Tests
             string dir = Server.NewDir();
             WriteProject(Path.Combine(dir, "slow"), "Slow", "class Program { static void Main() { } }",
                 "<Target Name=\"Wait\" BeforeTargets=\"CoreCompile\"><Exec Command=\"sleep 20\" /></Target>");
+            WriteProject(Path.Combine(dir, "quick"), "Quick", "class Program { static void Main() { } }", "");
+            File.WriteAllText(Path.Combine(dir, "post.sh"), "#!/bin/sh\necho post start\nsleep 4\necho post done\n");
+            Server.Run("chmod", "+x post.sh", dir);
             Directory.CreateDirectory(Path.Combine(dir, "dest"));
 
             using (Server server = new Server(dir, 45705, "[BuildOption1]\nSlnPath=" + dir + "/slow/Slow.csproj\n" +
-                "OutputDir=" + dir + "/slow/bin/Debug/net48\nDestDir=" + dir + "/dest\nCfg=Debug|Any CPU\n"))
+                "OutputDir=" + dir + "/slow/bin/Debug/net48\nDestDir=" + dir + "/dest\nCfg=Debug|Any CPU\n" +
+                "[BuildOption2]\nSlnPath=" + dir + "/quick/Quick.csproj\nOutputDir=" + dir + "/quick/bin/Debug/net48\n" +
+                "DestDir=" + dir + "/dest\nCfg=Debug|Any CPU\nPostCopies=" + dir + "/post.sh\n"))
             using (Client client = server.Connect())
             {
                 client.Send(new SendTask_Packet(new List<StructBuildRequest> { new StructBuildRequest("Slow", true, false) }));
@@ -123,9 +161,17 @@ namespace BuildBinary.Tests
                 Server.Until(() => client.TaskOutput.Contains("要求取消工作"), "the cancel message");
                 Assert.Empty(Directory.GetFiles(Path.Combine(dir, "dest")));
 
+                // A cancel while no build runs stops neither the post action nor the next task's build.
                 client.Clear();
-                client.Send(new SendTask_Packet(new List<StructBuildRequest> { new StructBuildRequest("Nobody", true, false) }));
+                client.Send(new SendTask_Packet(new List<StructBuildRequest> { new StructBuildRequest("Quick", true, false) }));
+                Server.Until(() => client.TaskOutput.Contains("post start"), "the post action");
+                client.Send(new SendCancelTask_Packet(true));
                 Server.Until(() => client.HasStatus("Finish"), "the next task's Finish");
+                Server.Until(() => client.TaskOutput.Contains("post done"), "the post action's end");
+                client.Clear();
+                client.Send(new SendTask_Packet(new List<StructBuildRequest> { new StructBuildRequest("Quick", false, false) }));
+                Server.Until(() => client.HasStatus("Finish"), "the build after it");
+                Assert.DoesNotContain("要求取消工作", client.TaskOutput);
             }
         }
 

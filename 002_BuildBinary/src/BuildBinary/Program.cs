@@ -128,6 +128,8 @@ namespace BuildBinary
             catch (System.Exception ex)
             {
                 Log.AppendLine("Initialize : " + ex.Message);
+                Log.Flush();
+                return;
             }
             for (int time_count = 0; true; )
             {
@@ -219,14 +221,14 @@ namespace BuildBinary
                                         if (Directory.Exists(OutputFile))
                                         {
                                             //檢查過就不查
-                                            if (!IsCheckedUpdatePaths.Contains(OutputFile))
+                                            if (!IsCheckedUpdatePaths.Contains("|" + OutputFile + "|"))
                                             {
                                                 IsSVNUpdating = true;
                                                 CurrentStatus = "SVN CleanUP";
                                                 SVNCmd.CleanUP(OutputFile);
                                                 CurrentStatus = "SVN Updating";
                                                 SVNCmd.UpdateDir(OutputFile);
-                                                IsCheckedUpdatePaths += OutputFile;
+                                                IsCheckedUpdatePaths += "|" + OutputFile + "|";
                                                 IsSVNUpdating = false;
                                             }
                                             OutputFile = "";
@@ -354,6 +356,7 @@ namespace BuildBinary
                                                     proc.Start();
                                                     proc.BeginOutputReadLine();
                                                     proc.WaitForExit();
+                                                    proc.Close();
                                                     AddTaskMsg(null, "***********************************************************" + Environment.NewLine);
                                                     Log.AppendLine(string.Format("Execute {0}", strKeepPath));
                                                 }
@@ -400,6 +403,7 @@ namespace BuildBinary
                 CurrentStatus = "";
                 IsWorking = false;
                 IsSVNUpdating = false;
+                CancelMsg = "";
                 IncrediBuildCmd.IsBuildSuccessful = false;
                 TaskList.Clear();
                 TaskList = null;

@@ -69,10 +69,12 @@ namespace IncrediBuildCommand
                 buildProcess.StartInfo = app_proc_start_info;
                 buildProcess.OutputDataReceived += new DataReceivedEventHandler(IncrediBuildOutputHandler);
                 buildProcess.Exited += new System.EventHandler(OnProcessExited);
+                buildProcess.EnableRaisingEvents = true;
                 // 啟動外部程序 
                 buildProcess.Start();
                 buildProcess.BeginOutputReadLine();
                 buildProcess.WaitForExit();
+                buildProcess.Close();
                 buildProcess = null;
             }
             catch (System.Exception Ex)
@@ -90,6 +92,8 @@ namespace IncrediBuildCommand
                     buildProcess.Kill();
                     buildProcess.Close();
                     buildProcess = null;
+                    //Close 後 Exited 不會再來
+                    IsBuilding = false;
                 }
             }
             catch (System.Exception Ex)

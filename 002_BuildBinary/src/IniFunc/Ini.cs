@@ -40,6 +40,7 @@ namespace IniFunc
             int bytesReturned = GetPrivateProfileSectionNames(pReturnedString, MaxBuffer, strFilePath);
             if (bytesReturned == 0)
             {
+                Marshal.FreeCoTaskMem(pReturnedString);
                 sections = null;
                 return -1;
             }

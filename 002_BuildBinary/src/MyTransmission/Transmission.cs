@@ -173,7 +173,15 @@ namespace MyTransmission
                 while (true)
                 {
                     Socket clientSocket = socketServer.Accept();
-                    Transmission.clientConnectedHandler(clientSocket, string.Format("IP : {0} is connected.", ((IPEndPoint)clientSocket.RemoteEndPoint).Address));
+                    try
+                    {
+                        Transmission.clientConnectedHandler(clientSocket, string.Format("IP : {0} is connected.", ((IPEndPoint)clientSocket.RemoteEndPoint).Address));
+                    }
+                    catch (SocketException ex)
+                    {
+                        //連上就斷的讀不到位址, 不能因此不再接收
+                        Console.WriteLine("Server_Receive " + ex.Message);
+                    }
                     new Thread(new ParameterizedThreadStart(this.ReceiveData))
                     {
                         IsBackground = true
@@ -189,20 +197,33 @@ namespace MyTransmission
         private void ReceiveData(object obj)
         {
             Socket clientSocket = (Socket)obj;
+            EndPoint remoteEndPoint = null;
+            //一個封包可能分幾次收到, 一次也可能收到幾個封包
+            MemoryStream received = new MemoryStream();
             while (true)
             {
                 try
                 {
+                    //斷線後就讀不到對方的位址, 先記下來
+                    if (remoteEndPoint == null)
+                    {
+                        remoteEndPoint = clientSocket.RemoteEndPoint;
+                    }
                     Byte[] responseData = new Byte[1024*8];
 
-                    clientSocket.Receive(responseData, SocketFlags.None);
+                    int length = clientSocket.Receive(responseData, SocketFlags.None);
+                    if (length == 0)
+                    {
+                        throw new SocketException((int)SocketError.Shutdown);
+                    }
+                    received.Write(responseData, 0, length);
                     int index = -1;
-                    index = SocketList.FindIndex(s => s.RemoteEndPoint.Equals(clientSocket.RemoteEndPoint));
                     object lockObject;
 
                     Monitor.Enter(lockObject = Transmission.thisLock);
                     try
                     {
+                        index = SocketList.FindIndex(s => s.RemoteEndPoint.Equals(clientSocket.RemoteEndPoint));
                         if (index < 0)
                         {
                             Transmission.SocketList.Add(clientSocket);
@@ -218,13 +239,55 @@ namespace MyTransmission
                     {
                         Monitor.Exit(lockObject);
                     }
-                    this.processPacketHandler(clientSocket, Transmission.DeserializeObject(responseData));
+                    received.Position = 0;
+                    while (received.Position < received.Length)
+                    {
+                        long start = received.Position;
+                        //跳過封包後補的0, 封包本身以 00 01 開頭
+                        if (received.GetBuffer()[start] == 0 && start + 1 < received.Length && received.GetBuffer()[start + 1] == 0)
+                        {
+                            received.Position++;
+                            continue;
+                        }
+                        object packet;
+                        try
+                        {
+                            packet = Transmission.DeserializeObject(received);
+                        }
+                        catch (Exception)
+                        {
+                            //讀到尾還不完整就等下次收到的
+                            if (received.Position < received.Length)
+                            {
+                                throw;
+                            }
+                            received.Position = start;
+                            break;
+                        }
+                        this.processPacketHandler(clientSocket, packet);
+                    }
+                    byte[] rest = new byte[received.Length - received.Position];
+                    received.Read(rest, 0, rest.Length);
+                    received = new MemoryStream();
+                    received.Write(rest, 0, rest.Length);
                 }
                 catch (Exception ex)
                 {
-                    Transmission.clientDisconnectedHandler(clientSocket, string.Format("IP : {0} is disconnected.\r\nError : {1}", ((IPEndPoint)clientSocket.RemoteEndPoint).Address, ex.Message));
-                    Transmission.SocketList.Remove(clientSocket);
-                    clientSocket.Shutdown(SocketShutdown.Both);
+                    if (Transmission.clientDisconnectedHandler != null && remoteEndPoint != null)
+                    {
+                        Transmission.clientDisconnectedHandler(clientSocket, string.Format("IP : {0} is disconnected.\r\nError : {1}", ((IPEndPoint)remoteEndPoint).Address, ex.Message));
+                    }
+                    lock (Transmission.thisLock)
+                    {
+                        Transmission.SocketList.Remove(clientSocket);
+                    }
+                    try
+                    {
+                        clientSocket.Shutdown(SocketShutdown.Both);
+                    }
+                    catch (SocketException)
+                    {
+                    }
                     clientSocket.Close();
                     Thread.CurrentThread.Abort();
                 }
@@ -249,20 +312,35 @@ namespace MyTransmission
             }
         }
 
-        public static object DeserializeObject(byte[] buf)
+        /// <summary>從 ms 目前的位置讀一個封包, 讀完 ms 停在封包之後</summary>
+        public static object DeserializeObject(MemoryStream ms)
         {
             IFormatter bf = new BinaryFormatter();
-            MemoryStream ms = new MemoryStream(buf);
+            bf.Binder = new PacketBinder();
             object obj = null;
             try
             {
                 obj = bf.Deserialize(ms);
-                ms.Close();
                 return obj;
             }
             catch (Exception ex)
             {
                 throw new Exception("DeserializeObject Error\t" + ex.Message);
+            }
+        }
+
+        /// <summary>只讓封包的型別與其清單反序列化</summary>
+        private class PacketBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(string.Format("{0}, {1}", typeName, assemblyName));
+                Type item = (type != null && type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) ? type.GetGenericArguments()[0] : type;
+                if (item == null || (item.Assembly != typeof(MyPacket.Packet).Assembly && item != typeof(string)))
+                {
+                    throw new SerializationException(typeName + " is no packet");
+                }
+                return type;
             }
         }
     }

@@ -81,6 +81,7 @@ namespace SVNCommand
                 outputMsgHandler("svn " + cmd + Environment.NewLine + workpath);
                 SVNProcess.BeginOutputReadLine();
                 SVNProcess.WaitForExit();
+                SVNProcess.Close();
                 SVNProcess = null;
                 return Output.ToString();
             }
@@ -225,7 +226,7 @@ namespace SVNCommand
         {
             try
             {
-                string str = string.Format("propdel svn:ignore.");
+                string str = string.Format("propdel svn:ignore .");
 
                 return ExecCmd(str, path);
             }

@@ -82,15 +82,9 @@ namespace MyTransmission
                 Transmission.SocketList = new List<Socket>();
                 Transmission.thisLock = new object();
                 IPAddress[] hostAddresses = Dns.GetHostAddresses(Dns.GetHostName());
-                int num = 0;
-                while (num < hostAddresses.Length)
+                foreach (IPAddress pip in hostAddresses)
                 {
-                    IPAddress pip = hostAddresses[num];
-                    if (pip.AddressFamily != AddressFamily.InterNetwork)
-                    {
-                        num++;
-                    }
-                    else
+                    if (pip.AddressFamily == AddressFamily.InterNetwork)
                     {
                         ipa = pip;
                         break;
@@ -137,9 +131,7 @@ namespace MyTransmission
         {
             try
             {
-                object lockObject;
-                Monitor.Enter(lockObject = Transmission.thisLock);
-                try
+                lock (Transmission.thisLock)
                 {
                     foreach (Socket current in Transmission.SocketList)
                     {
@@ -150,16 +142,11 @@ namespace MyTransmission
                         current.Send(bytesSend, bytesSend.Length, SocketFlags.None);
                     }
                 }
-                finally
-                {
-                    Monitor.Exit(lockObject);
-                }
             }
             catch (Exception ex)
             {
-                Exception error = ex;
-                Console.WriteLine(error.Message);
-                throw error;
+                Console.WriteLine(ex.Message);
+                throw ex;
             }
         }
 
@@ -209,7 +196,7 @@ namespace MyTransmission
                     {
                         remoteEndPoint = clientSocket.RemoteEndPoint;
                     }
-                    Byte[] responseData = new Byte[1024*8];
+                    Byte[] responseData = new Byte[MyPacket.Packet.Size];
 
                     int length = clientSocket.Receive(responseData, SocketFlags.None);
                     if (length == 0)
@@ -217,13 +204,9 @@ namespace MyTransmission
                         throw new SocketException((int)SocketError.Shutdown);
                     }
                     received.Write(responseData, 0, length);
-                    int index = -1;
-                    object lockObject;
-
-                    Monitor.Enter(lockObject = Transmission.thisLock);
-                    try
+                    lock (Transmission.thisLock)
                     {
-                        index = SocketList.FindIndex(s => s.RemoteEndPoint.Equals(clientSocket.RemoteEndPoint));
+                        int index = SocketList.FindIndex(s => s.RemoteEndPoint.Equals(clientSocket.RemoteEndPoint));
                         if (index < 0)
                         {
                             Transmission.SocketList.Add(clientSocket);
@@ -234,10 +217,6 @@ namespace MyTransmission
                             Transmission.SocketList.RemoveAt(index);
                             Transmission.SocketList.Add(clientSocket);
                         }
-                    }
-                    finally
-                    {
-                        Monitor.Exit(lockObject);
                     }
                     received.Position = 0;
                     while (received.Position < received.Length)

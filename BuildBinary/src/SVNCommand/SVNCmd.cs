@@ -77,7 +77,7 @@ namespace SVNCommand
                 SVNProcess.StartInfo = processStartInfo;
                 SVNProcess.OutputDataReceived += new DataReceivedEventHandler(SVNCmd.SvnOutputHandler);
                 SVNProcess.Start();
-                Console.WriteLine(string.Concat("svn ", cmd));
+                Console.WriteLine("svn " + cmd);
                 outputMsgHandler("svn " + cmd + Environment.NewLine + workpath);
                 SVNProcess.BeginOutputReadLine();
                 SVNProcess.WaitForExit();
@@ -85,9 +85,8 @@ namespace SVNCommand
                 SVNProcess = null;
                 return Output.ToString();
             }
-            catch (Exception caught)
+            catch (Exception ex)
             {
-                Exception ex = caught;
                 throw ex;
             }
         }
@@ -104,7 +103,7 @@ namespace SVNCommand
             }
             catch (Exception ex)
             {
-                throw new Exception(string.Concat("KillProcess : ", ex.Message));
+                throw new Exception("KillProcess : " + ex.Message);
             }
         }
 
@@ -129,11 +128,9 @@ namespace SVNCommand
 
                 return ExecCmd(str, Path.GetDirectoryName(path));
             }
-            catch (Exception caught)
+            catch (Exception ex)
             {
-                Exception exception = caught;
-
-                throw exception;
+                throw ex;
             }
         }
 
@@ -145,11 +142,9 @@ namespace SVNCommand
 
                 return ExecCmd(str, path);
             }
-            catch (Exception caught)
+            catch (Exception ex)
             {
-                Exception exception = caught;
-
-                throw exception;
+                throw ex;
             }
         }
 
@@ -161,11 +156,9 @@ namespace SVNCommand
 
                 return ExecCmd(str,"");
             }
-            catch (Exception caught)
+            catch (Exception ex)
             {
-                Exception exception = caught;
-
-                throw exception;
+                throw ex;
             }
         }
 
@@ -198,11 +191,9 @@ namespace SVNCommand
 
                 return ExecCmd(str, path);
             }
-            catch (Exception caught)
+            catch (Exception ex)
             {
-                Exception exception = caught;
-
-                throw exception;
+                throw ex;
             }
         }
 
@@ -214,11 +205,9 @@ namespace SVNCommand
 
                 return ExecCmd(str, path);
             }
-            catch (Exception caught)
+            catch (Exception ex)
             {
-                Exception exception = caught;
-
-                throw exception;
+                throw ex;
             }
         }
 
@@ -230,11 +219,9 @@ namespace SVNCommand
 
                 return ExecCmd(str, path);
             }
-            catch (Exception caught)
+            catch (Exception ex)
             {
-                Exception exception = caught;
-
-                throw exception;
+                throw ex;
             }
         }
 
@@ -246,11 +233,9 @@ namespace SVNCommand
 
                 return ExecCmd(str, path);
             }
-            catch (Exception caught)
+            catch (Exception ex)
             {
-                Exception exception = caught;
-
-                throw exception;
+                throw ex;
             }
         }
 
@@ -262,11 +247,9 @@ namespace SVNCommand
 
                 return ExecCmd(str, "");
             }
-            catch (Exception caught)
+            catch (Exception ex)
             {
-                Exception exception = caught;
-
-                throw exception;
+                throw ex;
             }
         }
 
@@ -278,11 +261,9 @@ namespace SVNCommand
 
                 return ExecCmd(str, path);
             }
-            catch (Exception caught)
+            catch (Exception ex)
             {
-                Exception exception = caught;
-
-                throw exception;
+                throw ex;
             }
         }
 
@@ -294,11 +275,9 @@ namespace SVNCommand
 
                 return ExecCmd(str, "");
             }
-            catch (Exception caught)
+            catch (Exception ex)
             {
-                Exception exception = caught;
-
-                throw exception;
+                throw ex;
             }
         }
 
@@ -310,31 +289,26 @@ namespace SVNCommand
 
                 return ExecCmd(str, "");
             }
-            catch (Exception caught)
+            catch (Exception ex)
             {
-                Exception exception = caught;
-
-                throw exception;
+                throw ex;
             }
         }
 
         public static List<string> SetIgnoreForDir(string path)
         {
-            List<string> result;
             try
             {
                 string statusOutput = Status_NoIgnore_FullPath(path);
                 string[] lines = statusOutput.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
                 List<string> unversionedPaths = new List<string>();
                 Dictionary<string, string> patternsByDir = new Dictionary<string, string>();
-                string[] lineArray = lines;
-                for (int i = 0; i < lineArray.Length; i++)
+                foreach (string line in lines)
                 {
-                    string line = lineArray[i];
                     if (line[0] == '?' || line[0] == 'I')
                     {
                         string entry = line.Substring(1);
-                        unversionedPaths.Add(entry.TrimStart(new char[0]));
+                        unversionedPaths.Add(entry.TrimStart());
                     }
                 }
                 foreach (string nonSVNFolder in unversionedPaths)
@@ -358,14 +332,12 @@ namespace SVNCommand
                     }
                     SetIgnore(pair.Key, pair.Value);
                 }
-                result = unversionedPaths;
+                return unversionedPaths;
             }
-            catch (Exception caught)
+            catch (Exception ex)
             {
-                throw caught;
+                throw ex;
             }
-
-            return result;
         }
 
         public static List<string> UpdateDir(string path)
@@ -373,16 +345,14 @@ namespace SVNCommand
             try
             {
                 List<string> lines = new List<string>();
-                string output = string.Empty;
-                output = SVNCmd.Update_TF(path);
+                string output = SVNCmd.Update_TF(path);
                 lines.AddRange(output.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries));
 
                 return lines;
             }
             catch (Exception ex)
             {
-                Exception error = ex;
-                throw error;
+                throw ex;
             }
         }
 

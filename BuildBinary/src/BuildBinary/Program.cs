@@ -72,7 +72,7 @@ namespace BuildBinary
                 // ==========   Read Ini     ===========
                 // =====================================
                 Log.AppendLine("Reading ini");
-                IniFunc.Ini.SetPath(@".\Setting.ini");
+                Ini.SetPath(@".\Setting.ini");
 
                 int HostPort = Ini.ReadInt("BOOT", "Port", 45678);
 
@@ -197,8 +197,8 @@ namespace BuildBinary
         static void WorkThread()
         {
             //Checked UpdatePaths
-            string IsCheckedUpdatePaths = "";
-            string OutputFile = "";
+            string CheckedUpdatePaths = "";
+            string UpdatePath = "";
             string DestFile = "";
             string OutputFile_PDB = "";
             string DestFile_PDB = "";
@@ -217,21 +217,21 @@ namespace BuildBinary
                                 {
                                     if (sln.PathNum > -1 && sln.PathNum < UpdatePaths.Length)
                                     {
-                                        OutputFile = UpdatePaths[sln.PathNum];
-                                        if (Directory.Exists(OutputFile))
+                                        UpdatePath = UpdatePaths[sln.PathNum];
+                                        if (Directory.Exists(UpdatePath))
                                         {
                                             //檢查過就不查
-                                            if (!IsCheckedUpdatePaths.Contains("|" + OutputFile + "|"))
+                                            if (!CheckedUpdatePaths.Contains("|" + UpdatePath + "|"))
                                             {
                                                 IsSVNUpdating = true;
                                                 CurrentStatus = "SVN CleanUP";
-                                                SVNCmd.CleanUP(OutputFile);
+                                                SVNCmd.CleanUP(UpdatePath);
                                                 CurrentStatus = "SVN Updating";
-                                                SVNCmd.UpdateDir(OutputFile);
-                                                IsCheckedUpdatePaths += "|" + OutputFile + "|";
+                                                SVNCmd.UpdateDir(UpdatePath);
+                                                CheckedUpdatePaths += "|" + UpdatePath + "|";
                                                 IsSVNUpdating = false;
                                             }
-                                            OutputFile = "";
+                                            UpdatePath = "";
                                         }
                                     }
                                     CurrentStatus = string.Format("Building {0}", reqOption.Name);
@@ -335,7 +335,6 @@ namespace BuildBinary
                                             {
                                                 try
                                                 {
-                                                    Process proc = new Process();
                                                     string strKeepPath = FilePath.Replace("\"", "");
                                                     string strDirectory = Path.GetDirectoryName(strKeepPath);
                                                     AddTaskMsg(null, string.Format("Executing {0}", strKeepPath));
@@ -348,7 +347,7 @@ namespace BuildBinary
                                                     // 指定外部程序丟出輸出和錯誤訊息的工作目錄 
                                                     app_proc_start_info.WorkingDirectory = strDirectory;
                                                     // 利用 Process 物件啟動外部程序 
-                                                    proc = new Process();
+                                                    Process proc = new Process();
                                                     // 使用 StartInfo 屬性取得啟動外部程序的資訊 
                                                     proc.StartInfo = app_proc_start_info;
                                                     proc.OutputDataReceived += new DataReceivedEventHandler(PostActionMsgHandler);
@@ -363,9 +362,7 @@ namespace BuildBinary
                                                 catch (System.Exception ex)
                                                 {
                                                     Log.AppendLine("Final Actions : " + ex.Message);
-                                                    {
-                                                        AddTaskMsg(null, ex.Message);
-                                                    }
+                                                    AddTaskMsg(null, ex.Message);
                                                 }
                                             }
                                         }
@@ -411,7 +408,7 @@ namespace BuildBinary
             }
         }
 
-        private static void ProcessPacket(System.Net.Sockets.Socket socket, object obj)
+        private static void ProcessPacket(Socket socket, object obj)
         {
             if (obj == null)
                 return;
@@ -464,7 +461,7 @@ namespace BuildBinary
             }
         }
 
-        static void SendOptions(System.Net.Sockets.Socket socket, object obj)
+        static void SendOptions(Socket socket, object obj)
         {
             try
             {
@@ -483,7 +480,7 @@ namespace BuildBinary
             }
         }
 
-        private static void AddNewTask(System.Net.Sockets.Socket socket, object obj)
+        private static void AddNewTask(Socket socket, object obj)
         {
             //正在工作不收請求
             try
@@ -512,7 +509,7 @@ namespace BuildBinary
                 }
                 if (string.IsNullOrEmpty(CancelMsg))
                 {
-                    CancelMsg = string.Format("{0}要求取消工作", System.Net.Dns.GetHostEntry(((System.Net.IPEndPoint)socket.RemoteEndPoint).Address).HostName);
+                    CancelMsg = string.Format("{0}要求取消工作", Dns.GetHostEntry(((IPEndPoint)socket.RemoteEndPoint).Address).HostName);
                 }
             }
             catch (System.Exception ex)
@@ -532,7 +529,7 @@ namespace BuildBinary
                 else if (socket.Connected)
                 {
                     Host.Send(socket, Transmission.SerializeObject(new SendStatusMessage_Packet(obj as string)));
-                    Log.AppendLine(string.Format("Send \"{1}\" Status to  :  {0}", System.Net.Dns.GetHostEntry(((IPEndPoint)socket.RemoteEndPoint).Address).HostName, obj as string));
+                    Log.AppendLine(string.Format("Send \"{1}\" Status to  :  {0}", Dns.GetHostEntry(((IPEndPoint)socket.RemoteEndPoint).Address).HostName, obj as string));
                 }
             }
             catch (System.Exception ex)

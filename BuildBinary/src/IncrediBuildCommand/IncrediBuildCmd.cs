@@ -25,15 +25,13 @@ namespace IncrediBuildCommand
                 OnOutputMsg(e.Data);
                 if (e.Data.Contains("error(s)") && e.Data.Contains("warning(s)")) // ========== Build
                 {
-                    int errorNum = 0;
-                    errorNum = int.Parse(e.Data.Substring(e.Data.IndexOf("-") + 1, e.Data.LastIndexOf("error(s)") - e.Data.IndexOf("-") - 1).Trim());
+                    int errorNum = int.Parse(e.Data.Substring(e.Data.IndexOf("-") + 1, e.Data.LastIndexOf("error(s)") - e.Data.IndexOf("-") - 1).Trim());
                     if (errorNum > 0)
                         ErrorList += e.Data + System.Environment.NewLine;
                 }
                 if (e.Data.Contains("succeeded") && e.Data.Contains("failed")) // ========== Rebuild All
                 {
-                    int failedNum = 0;
-                    failedNum = int.Parse(e.Data.Substring(e.Data.IndexOf("succeeded,") + "succeeded,".Length, e.Data.LastIndexOf("failed") - e.Data.IndexOf("succeeded,") - "succeeded,".Length - 1).Trim());
+                    int failedNum = int.Parse(e.Data.Substring(e.Data.IndexOf("succeeded,") + "succeeded,".Length, e.Data.LastIndexOf("failed") - e.Data.IndexOf("succeeded,") - "succeeded,".Length - 1).Trim());
                     if (failedNum > 0)
                         OnBuildFailed(ErrorList + e.Data.Trim());
                     else

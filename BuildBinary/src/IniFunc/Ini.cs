@@ -45,7 +45,7 @@ namespace IniFunc
                 return -1;
             }
 
-            string local = Marshal.PtrToStringAnsi(pReturnedString, bytesReturned).ToString();
+            string local = Marshal.PtrToStringAnsi(pReturnedString, bytesReturned);
             Marshal.FreeCoTaskMem(pReturnedString);
             string r = local.Substring(0, local.Length - 1);
 
@@ -56,15 +56,13 @@ namespace IniFunc
         public static string Read(string Section, string Key, string strDef)
         {
             StringBuilder temp = new StringBuilder(255);
-            int i = GetPrivateProfileString(Section, Key, strDef, temp, 255, strFilePath);
+            GetPrivateProfileString(Section, Key, strDef, temp, 255, strFilePath);
 
             return temp.ToString();
         }
         public static int ReadInt(string Section, string Key, int iDef)
         {
-            StringBuilder temp = new StringBuilder(255);
-            int i = GetPrivateProfileInt(Section, Key, iDef, strFilePath);
-            return i;
+            return GetPrivateProfileInt(Section, Key, iDef, strFilePath);
         }
 
         public static void Write(string Section, string Key, string Value)
